@@ -20,7 +20,8 @@ public partial class App : Application
 
         try
         {
-            await new Bridge(Bridge.DefaultPort, m => Dispatcher.BeginInvoke(() => Route(m))).RunAsync();
+            await new Bridge(Bridge.DefaultPort, m => Dispatcher.BeginInvoke(() => Route(m)), e.Args.FirstOrDefault())
+                .RunAsync();
         }
         catch
         {

@@ -7,9 +7,10 @@ namespace SolnoVia;
 
 /// <summary>
 /// Carries the page's messages to the overlay: a WebSocket server on
-/// <c>http://localhost:{port}/</c> (loopback only) that serves the first page to connect.
-/// Each JSON text message becomes a <see cref="BridgeMessage"/>. <see cref="RunAsync"/>
-/// returns once the page closes the socket, and throws when the port is held or the page drops.
+/// <c>http://localhost:{port}/</c> (loopback only) that serves the first socket from the page
+/// that launched the overlay. Each JSON text message becomes a <see cref="BridgeMessage"/>.
+/// <see cref="RunAsync"/> returns once the page closes the socket, and throws when the port is
+/// held or the page drops.
 /// </summary>
 public sealed class Bridge
 {
@@ -19,11 +20,18 @@ public sealed class Bridge
 
     private readonly int _port;
     private readonly Action<BridgeMessage> _onMessage;
+    private readonly string? _origin;
 
-    public Bridge(int port, Action<BridgeMessage> onMessage)
+    /// <summary>
+    /// <paramref name="launchUrl"/> is the link the page opened, <c>calbelor-overlay:</c> and the
+    /// page's address. A page of any other origin is refused, and every page is without the link.
+    /// </summary>
+    public Bridge(int port, Action<BridgeMessage> onMessage, string? launchUrl)
     {
         _port = port;
         _onMessage = onMessage;
+        _origin = Uri.TryCreate(launchUrl?[(launchUrl.IndexOf(':') + 1)..], UriKind.Absolute, out var page)
+            ? page.GetLeftPart(UriPartial.Authority) : null;
     }
 
     public async Task RunAsync()
@@ -36,7 +44,9 @@ public sealed class Bridge
         while (true)
         {
             var context = await listener.GetContextAsync();
-            if (context.Request.IsWebSocketRequest)
+            // A browser always names the page's origin; a socket with none comes from a program here.
+            var origin = context.Request.Headers["Origin"];
+            if (context.Request.IsWebSocketRequest && (origin is null || origin == _origin))
             {
                 socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
                 break;

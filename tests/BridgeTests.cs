@@ -16,12 +16,19 @@ public class BridgeTests
         free.Stop();
 
         var received = new List<BridgeMessage>();
-        var run = new Bridge(port, received.Add).RunAsync();
+        var run = new Bridge(port, received.Add, "calbelor-overlay:https://app.example.com/room/7").RunAsync();
 
         using (var http = new HttpClient())
             Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync($"http://localhost:{port}/")).StatusCode);
 
+        using (var other = new ClientWebSocket())
+        {
+            other.Options.SetRequestHeader("Origin", "https://other.example");
+            await Assert.ThrowsAsync<WebSocketException>(() => other.ConnectAsync(new Uri($"ws://localhost:{port}/"), CancellationToken.None));
+        }
+
         using var page = new ClientWebSocket();
+        page.Options.SetRequestHeader("Origin", "https://app.example.com");
         await page.ConnectAsync(new Uri($"ws://localhost:{port}/"), CancellationToken.None);
         await Send(page, """{"type":"pose","monitor":1,"user":"ana","label":"Ana","x":0.25,"y":0.5,"click":1}""", true);
         await Send(page, "not json", true);
