@@ -24,7 +24,7 @@ public sealed class Bridge
 
     /// <summary>
     /// <paramref name="launchUrl"/> is the link the page opened, <c>calbelor-overlay:</c> and the
-    /// page's address. A page of any other origin is refused, and every page is without the link.
+    /// page's address. A page of any other origin is refused; without the link, every page is.
     /// </summary>
     public Bridge(int port, Action<BridgeMessage> onMessage, string? launchUrl)
     {
