@@ -278,14 +278,13 @@ public partial class OverlayWindow : Window
             ctx.LineTo(right, isStroked: true, isSmoothJoin: false);
         }
         geom.Freeze();
-        var path = new Path
+        return new Path
         {
             Data = geom,
             Stroke = brush, StrokeThickness = 3,
             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
             IsHitTestVisible = false,
         };
-        return path;
     }
 
     // ------------------------------------------------------------ cursor art
