@@ -112,7 +112,6 @@ public partial class OverlayWindow : Window
         if (m.Click == 1) SpawnRipple(p, brush);
 
         // Idle fade: the cursor hides once no pose update has arrived for a while.
-        cv.IdleTimer?.Stop();
         (cv.IdleTimer ??= NewTimer(CursorIdle, () =>
         {
             cv.Arrow.Opacity = 0;
