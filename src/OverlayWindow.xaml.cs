@@ -291,7 +291,7 @@ public partial class OverlayWindow : Window
     private CursorVisual CreateCursor()
     {
         // Pointer-arrow silhouette, hot pink fill + white stroke.
-        var cursorHead = new Path
+        var arrow = new Path
         {
             Data = Geometry.Parse("M0,0 L0,16 L4.5,12.5 L7.5,18.5 L10,17 L7,11 L12,11 Z"),
             Fill = Brushes.HotPink,
@@ -316,11 +316,11 @@ public partial class OverlayWindow : Window
             IsHitTestVisible = false,
         };
 
-        Root.Children.Add(cursorHead);
+        Root.Children.Add(arrow);
         Root.Children.Add(chip);
-        Panel.SetZIndex(cursorHead, 1000);
+        Panel.SetZIndex(arrow, 1000);
         Panel.SetZIndex(chip, 1000);
-        return new CursorVisual { Arrow = cursorHead, LabelChip = chip, Label = label };
+        return new CursorVisual { Arrow = arrow, LabelChip = chip, Label = label };
     }
 
     private void SpawnRipple(Point p, Brush brush)
